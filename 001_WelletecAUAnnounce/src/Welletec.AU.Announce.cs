@@ -166,6 +166,7 @@ namespace Welletec.AU.Announce
         /// </summary>
         public async void Initialize()
         {
+            System.IO.Directory.CreateDirectory(m_metadatapath);
             // The default announcement is written only when no json exists, so an existing file is
             // never overwritten here.
             if (System.IO.File.Exists($"{m_metadatapath}\\announce.json") == false)
