@@ -192,6 +192,7 @@ namespace Welletec.AU.Announce
             var Updated = await GetContent();
             if (Updated == true)
             {
+                OnPropertyChanged(nameof(ContentBitImage));
                 UpdateRelevantContent(Content);
                 TrySerialize(5); // событие: обновление карточки
             }
