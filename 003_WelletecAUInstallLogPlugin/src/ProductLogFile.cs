@@ -234,7 +234,7 @@ namespace Welletec.AU.InstallLogPlugin
         {
             // A match needs a line break on both sides, so an error on an unterminated last line
             // is not found. Lines are trimmed, duplicates dropped and "Note:" lines removed.
-            this.Error = (Regex.Matches(s, @"\n.*Error( \d|:).*\n").Cast<Match>().Select(m => m.Value.Trim()).Distinct().Where(m => !m.Contains("Note:"))).ToList();
+            this.Error = (Regex.Matches(s, @"(?<=\n).*Error( \d|:).*(?=\n)").Cast<Match>().Select(m => m.Value.Trim()).Distinct().Where(m => !m.Contains("Note:"))).ToList();
         }
 
         /// <summary>
