@@ -28,7 +28,7 @@ namespace Welletec.GARVANEX.DiagnosticService
         public static string SDExceptionMessage;
         public static DateTime ReportTime;
 
-        public string[] WelletecProcesses = {
+        public static string[] WelletecProcesses = {
             "KOMPAS",
             "kHome",
             "kStudy",
@@ -404,7 +404,7 @@ namespace Welletec.GARVANEX.DiagnosticService
             int Result = 0;
             try
             {
-                int.TryParse(RegistryData.GetLocalMachineReadOnly("DestinationType", "DiagnosticSettings").ToString(), out Result);
+                int.TryParse(RegistryData.GetLocalMachineReadOnly("DestinationType", "DiagnosticSettings")?.ToString(), out Result);
 
                 if (string.IsNullOrEmpty(CurrentReportDir))
                 {
@@ -425,7 +425,7 @@ namespace Welletec.GARVANEX.DiagnosticService
                             iIconType = 1;
                             break;
                         case 1:
-                            string sReportsPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings").ToString();
+                            string sReportsPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings")?.ToString();
                             if (string.IsNullOrEmpty(sReportsPath) || !Directory.Exists(sReportsPath))
                             {
                                 string dirName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "WELLETEC", "ApplicationCrashReports");
@@ -546,7 +546,7 @@ namespace Welletec.GARVANEX.DiagnosticService
             return -1;
         }
 
-        private string GetProcessDisplayName(int ProcessId)
+        internal static string GetProcessDisplayName(int ProcessId)
         {
             Process p = Process.GetProcessById(ProcessId);
             string ProductInfo = "";
