@@ -1,0 +1,35 @@
+using System;
+
+namespace Setup
+{
+    enum SetupMode { Default, Remove, Repair, Modify }
+
+    static class Program
+    {
+        /// <summary>
+        /// Разбирает ключи и имя программы и печатает найденное; при ошибке возвращает код Windows Installer.
+        /// </summary>
+        static int Main(string[] args)
+        {
+            var co = new CommonArgs(args, new ExeInfo());
+            try {
+                if (co.IsUpdate()) {
+                    Console.WriteLine("Обновление из папки: " + new UpdateArgs(args, co).sourceDir);
+                } else {
+                    var sa = new SetupArgs(args, co);
+                    Console.WriteLine("Режим: " + sa.setupMode + (sa.IsMaintenance() ? ", сопровождение" : ", установка") +
+                        (sa.IsDryRun() ? ", без изменений" : "") + (sa.IsSilent() ? ", без интерфейса" : ""));
+                    Console.WriteLine("Продукт: " + sa.productName + ", версия " + sa.majorVersion);
+                    Console.WriteLine("Пакеты: " + sa.modulesDir);
+                    Console.WriteLine("Support: " + sa.supportDir);
+                    Console.WriteLine("Patches: " + sa.patchesDir);
+                }
+                return 0;
+            } catch (FatalErrorException ex) {
+                if (!co.IsSilent())
+                    Console.Error.WriteLine(ex.Message + " (код " + ex.ExitCode + ")");
+                return ex.ExitCode;
+            }
+        }
+    }
+}
