@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Data.SQLite;
 using System.ComponentModel;
 using System.Data;
-using Welletec.AU.DiagnosticNotificationPlugin.Controls.DiagnosticNotificationControl.Model;
+using Welletec.AU.DiagnosticNotificationPlugin.Controls;
 
 namespace Welletec.AU.DiagnosticNotificationPlugin
 {
@@ -173,7 +173,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                     {
                         // Only the first returned row is read. Column 0 is the message, 1 the
                         // header and 2 the link.
-                        DataTable dt = SQLEngine.ExecuteReader(Properties.Resources.MessageAndErrorTables_SelectMessage, new SQLiteParameter("@errorid", value));
+                        DataTable dt = DiagnosticNotificationControl.Model.SQLEngine.ExecuteReader(Properties.Resources.MessageAndErrorTables_SelectMessage, new SQLiteParameter("@errorid", value));
                         // Removes every occurrence of the literal phrase from the message. The
                         // link itself is kept separately in ErrorUrl.
                         ErrorMessage = (dt.Rows[0].ItemArray[0]).ToString().Replace("по ссылке.", "");

@@ -42,7 +42,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         /// Адаптер для запросов к базе данных не возвращающих запрашиваемые данные
         /// </summary>
         /// <param name="Query">Запрос к базе данных</param>
-        public int ExecuteNonQuery(string Query, SQLiteParameter[] QueryParameters = null)
+        public int ExecuteNonQuery(string Query, params SQLiteParameter[] QueryParameters)
         {
             // Each call opens and closes its own connection and binds REGEXP again, because a
             // function bound this way belongs to one connection only.
@@ -67,7 +67,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         /// Адаптер для запросов к базе данных, возвращающих записи таблицы
         /// </summary>
         /// <param name="Query">Запрос к базе данных</param>
-        public DataTable ExecuteReader(string Query, SQLiteParameter[] QueryParameters = null)
+        public DataTable ExecuteReader(string Query, params SQLiteParameter[] QueryParameters)
         {
             using (var connection = new SQLiteConnection(DatabaseConnectionString))
             {
@@ -95,7 +95,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         /// Адаптер для запросов к базе данных, возвращающих одно значение
         /// </summary>
         /// <param name="Query">Запрос к базе данных</param>
-        public object ExecuteScalar(string Query, SQLiteParameter[] QueryParameters = null)
+        public object ExecuteScalar(string Query, params SQLiteParameter[] QueryParameters)
         {
             using (var connection = new SQLiteConnection(DatabaseConnectionString))
             {

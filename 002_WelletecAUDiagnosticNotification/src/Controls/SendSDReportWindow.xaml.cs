@@ -214,6 +214,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
             // The template may not contain a Button named btn_Close, in which case this stays
             // null. That is why OnPropertyChanged uses ?. on it.
             _btnClose = GetTemplateChild("btn_Close") as Button;
+            if (_btnClose != null) _btnClose.Click += CloseButton_Click;
         }
 
 

@@ -96,7 +96,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Errors (ID INTEGER NOT NULL PRIMARY KEY, URL TEXT NOT NULL UNIQUE);.
+        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Errors (ID INTEGER NOT NULL PRIMARY KEY, Pattern TEXT NOT NULL UNIQUE, MessageID INTEGER NOT NULL REFERENCES Messages (ID));.
         /// </summary>
         public static string Database_CreateErrorTable {
             get {
@@ -105,7 +105,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Messages (ID INTEGER NOT NULL PRIMARY KEY, Message TEXT NOT NULL);.
+        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Messages (ID INTEGER NOT NULL PRIMARY KEY, Message TEXT NOT NULL, Header TEXT NOT NULL, URL TEXT NOT NULL);.
         /// </summary>
         public static string Database_CreateMessageTable {
             get {
@@ -114,7 +114,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Reports (ID INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, DateTime DATETIME NOT NULL, Path TEXT NOT NULL, ErrorID INTEGER UNSIGNED REFERENCES Errors (ID) ON DELETE RESTRICT NOT NULL, MessageID INTEGER UNSIGNED REFERENCES Messages (ID) ON DELETE RESTRICT NOT NULL, EMail TEXT, WasSent BOOLEAN NOT NULL, AgreementToSend BOOLEAN NOT NULL);.
+        ///   Looks up a localized string similar to CREATE TABLE IF NOT EXISTS Reports (ID INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT, ReportDateTime DATETIME NOT NULL, SendingDateTime DATETIME, Path TEXT, ProcessName TEXT, Info TEXT, ErrorID INTEGER NOT NULL DEFAULT 0, CollectionType INTEGER NOT NULL, ServerType INTEGER NOT NULL, Result INTEGER NOT NULL, SentFlag INTEGER NOT NULL, IsDeleted INTEGER NOT NULL DEFAULT 0);.
         /// </summary>
         public static string Database_CreateReportTable {
             get {
@@ -123,7 +123,8 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to INSERT OR IGNORE INTO Messages (ID, Message) SELECT 0, &apos;NoMessage&apos; WHERE NOT EXISTS (SELECT Message FROM Messages WHERE Message = &apos;NoMessage&apos;);.
+        ///   Looks up a localized string similar to INSERT OR IGNORE INTO Messages (ID, Message, Header, URL) VALUES (1, &apos;Приложению не хватило оперативной памяти. Сохраните работу, закройте неиспользуемые программы и документы и запустите приложение снова. Подробнее о причинах ошибки по ссылке.&apos;, &apos;Нехватка оперативной памяти&apos;, &apos;https://learn.microsoft.com/dotnet/api/system.outofmemoryexception&apos;);
+        ///INSERT OR IGNORE INTO Errors (ID, Pattern, MessageID) VALUES (1, &apos;System\.OutOfMemoryException&apos;, 1);.
         /// </summary>
         public static string Database_PreFillMessageTable {
             get {
@@ -312,7 +313,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT ID FROM Errors WHERE URL=@URL.
+        ///   Looks up a localized string similar to SELECT ID FROM Errors WHERE @errormsg REGEXP Pattern ORDER BY ID LIMIT 1;.
         /// </summary>
         public static string ErrorTable_SelectErrorID {
             get {
@@ -330,7 +331,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT Message FROM Messages WHERE ID=(SELECT MessageID FROM Reports WHERE ID=@ID).
+        ///   Looks up a localized string similar to SELECT Messages.Message, Messages.Header, Messages.URL FROM Errors INNER JOIN Messages ON Messages.ID=Errors.MessageID WHERE Errors.ID=@errorid;.
         /// </summary>
         public static string MessageAndErrorTables_SelectMessage {
             get {
@@ -339,7 +340,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT Messages.Message, Errors.URL FROM Messages INNER JOIN Errors ON Messages.ID=(SELECT MessageID FROM Reports WHERE ID=@ID) AND Errors.ID=(SELECT ErrorID FROM Reports WHERE ID=@ID);.
+        ///   Looks up a localized string similar to SELECT Messages.URL FROM Errors INNER JOIN Messages ON Messages.ID=Errors.MessageID WHERE Errors.ID=@errorid;.
         /// </summary>
         public static string MessageAndErrorTables_SelectURL {
             get {
@@ -348,11 +349,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to BEGIN DEFERRED TRANSACTION;
-        ///INSERT INTO Reports (DateTime, Path, ErrorID, MessageID, EMail, WasSent, AgreementToSend) SELECT @DateTime, @Path, @ErrorID, @MessageID, @EMail, @WasSent, @AgreementToSend WHERE NOT EXISTS (SELECT * FROM Reports WHERE Path=@Path AND WasSent=@WasSent);
-        ///UPDATE Reports SET WasSent=@WasSent WHERE Path=@Path AND WasSent=0;
-        ///DELETE FROM Errors WHERE ID NOT IN (SELECT DISTINCT ErrorID FROM Reports);
-        ///END TRANSACTION;.
+        ///   Looks up a localized string similar to INSERT INTO Reports (CollectionType, ServerType, ReportDateTime, Path, ErrorID, SentFlag, Result, ProcessName, Info, IsDeleted) VALUES (@collectiontype, @servertype, @reportdatetime, @path, @errorid, @sentflag, @result, @processname, @info, @isdeleted);.
         /// </summary>
         public static string ReportTable_Insert {
             get {
@@ -361,10 +358,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to BEGIN DEFERRED TRANSACTION;
-        ///DELETE FROM Reports WHERE Path=@Path;
-        ///DELETE FROM Errors WHERE ID NOT IN (SELECT DISTINCT ErrorID FROM Reports);
-        ///END TRANSACTION;.
+        ///   Looks up a localized string similar to UPDATE Reports SET IsDeleted=@isdeleted WHERE Path IS @path AND ProcessName IS @processname AND Info IS @info AND strftime(&apos;%Y-%m-%d %H:%M:%S&apos;, ReportDateTime)=strftime(&apos;%Y-%m-%d %H:%M:%S&apos;, @reportdatetime);.
         /// </summary>
         public static string ReportTable_Remove {
             get {
@@ -373,7 +367,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SELECT Reports.ID, Reports.DateTime, Reports.Path, Reports.WasSent, Messages.Message, Errors.URL FROM Reports INNER JOIN Errors ON Reports.ErrorID=Errors.ID INNER JOIN Messages ON Reports.MessageID=Messages.ID;.
+        ///   Looks up a localized string similar to SELECT ReportDateTime, SendingDateTime, Result, SentFlag, ProcessName, ErrorID, Info, Path, CollectionType, ServerType FROM Reports WHERE IsDeleted=0 AND date(ReportDateTime) BETWEEN date(@startreportdatetime) AND date(@endreportdatetime) ORDER BY ReportDateTime DESC LIMIT @limitsize;.
         /// </summary>
         public static string ReportTable_SelectAll {
             get {
@@ -382,7 +376,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to UPDATE Reports SET WasSent=@WasSent WHERE Path=@Path AND WasSent=0;.
+        ///   Looks up a localized string similar to UPDATE Reports SET SentFlag=@sentflag, SendingDateTime=@sendingdatetime WHERE CollectionType=@collectiontype AND ServerType=@servertype AND Path IS @path AND Result=@result AND ProcessName IS @processname AND Info IS @info;.
         /// </summary>
         public static string ReportTable_UpdateSentFlag {
             get {
