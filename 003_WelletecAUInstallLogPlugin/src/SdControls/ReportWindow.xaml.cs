@@ -35,7 +35,6 @@ namespace Welletec.AU.InstallLogPlugin.SdControls
                 reportDir = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "Welletec.AU.InstallLog", product.StartRecording.ToString("yyyy-MM-dd_HH-mm-ss")));
                 reportDir.Create();
                 File.Copy(product.Location, Path.Combine(reportDir.FullName, Path.GetFileName(product.Location)), true);
-                EventLogHelper.CollectEventLogs(product, reportDir);
                 File.WriteAllLines(Path.Combine(reportDir.FullName, "Product.txt"), new[]
                 {
                     product.BasicInfo,
@@ -45,6 +44,7 @@ namespace Welletec.AU.InstallLogPlugin.SdControls
                     "Начало: " + product.StartRecording + ", окончание: " + product.EndRecording,
                     "Итог: " + product.FinalState
                 }.Concat(product.Error ?? Enumerable.Empty<string>()));
+                EventLogHelper.CollectEventLogs(product, reportDir);
             }
             catch (Exception ex)
             {
