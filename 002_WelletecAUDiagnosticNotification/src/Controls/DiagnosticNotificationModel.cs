@@ -444,7 +444,16 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
                 );
                 // The folder and its contents are deleted only after the row update succeeds. An
                 // empty path skips deletion.
-                if (!string.IsNullOrEmpty(Report.ReportPath) && Directory.Exists(Report.ReportPath)) { Directory.Delete(Report.ReportPath, true); }
+                if (!string.IsNullOrEmpty(Report.ReportPath) && Directory.Exists(Report.ReportPath))
+                {
+                    try { Directory.Delete(Report.ReportPath, true); }
+                    catch (UnauthorizedAccessException)
+                    {
+                        // Папки отчетов создает служба диагностики: то, что пользователю удалить нельзя, удаляет она
+                        var dir = new DirectoryInfo(Report.ReportPath);
+                        NotificationSystem.ActorOf(Props.Create(() => new DeleteDirectoryOneTimeActor(dir)));
+                    }
+                }
             }
             catch (Exception ex)
             {
