@@ -139,6 +139,9 @@ namespace Welletec.Tests.Service
         [Fact]
         public void CollectMinidumps_WithNoProgramRunning_ReportsNothingCollected()
         {
+            // место назначения еще не выбрано
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryData.RootKey + @"\DiagnosticSettings", true))
+                key?.DeleteValue("DestinationType", false);
             service.Send(new CollectMinidumps());
 
             SendReportData report = service.Next<SendReportData>();
