@@ -16,7 +16,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         {
             Context.ActorSelection("akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher")
                .Tell(new AutostartData { Autostart = Autostart, AutostartModule = AutostartModule },
-                ActorRefs.NoSender);
+                Self);
         }
     }
 }

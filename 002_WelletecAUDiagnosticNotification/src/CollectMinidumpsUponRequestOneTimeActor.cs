@@ -29,7 +29,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
             //передача данных о сборе дампов сервису диагностики
             Context.ActorSelection("akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher")
                 .Tell(new CollectMinidumps(),
-                ActorRefs.NoSender);
+                Self);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         public DeleteDirectoryOneTimeActor(DirectoryInfo ReportPath)
         {
             Context.ActorSelection("akka.tcp://DiagnosticSystem@localhost:7086/user/DiagnosticSupervisor/DiagnosticEventWatcher")
-               .Tell(new DeleteDirectory { Path = ReportPath }, ActorRefs.NoSender);
+               .Tell(new DeleteDirectory { Path = ReportPath }, Self);
         }
     }
 }

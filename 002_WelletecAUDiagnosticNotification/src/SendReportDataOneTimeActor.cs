@@ -20,7 +20,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                    ServerType = ServerType,
                    ReportPath = LocalPath
                },
-                ActorRefs.NoSender);
+                Self);
         }
     }
 }
