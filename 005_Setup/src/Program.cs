@@ -14,11 +14,13 @@ namespace Setup
             var co = new CommonArgs(args, new ExeInfo());
             try {
                 if (co.IsUpdate()) {
+                    new SetupModes(args, co); // обновление вместе с другим режимом или неверный код продукта
                     Console.WriteLine("Обновление из папки: " + new UpdateArgs(args, co).sourceDir);
                 } else {
                     var sa = new SetupArgs(args, co);
                     Console.WriteLine("Режим: " + sa.setupMode + (sa.IsMaintenance() ? ", сопровождение" : ", установка") +
-                        (sa.IsDryRun() ? ", без изменений" : "") + (sa.IsSilent() ? ", без интерфейса" : ""));
+                        (sa.IsDryRun() ? ", без изменений" : "") + (sa.IsSilent() ? ", без интерфейса" : "") +
+                        (sa.IsVerbose() ? ", подробно" : "") + (sa.hideModules ? "" : ", модули видимы") + (sa.useAce64 ? ", AceDB (64bit)" : ""));
                     Console.WriteLine("Продукт: " + sa.productName + ", версия " + sa.majorVersion);
                     Console.WriteLine("Пакеты: " + sa.modulesDir);
                     Console.WriteLine("Support: " + sa.supportDir);
@@ -29,6 +31,10 @@ namespace Setup
                 if (!co.IsSilent())
                     Console.Error.WriteLine(ex.Message + " (код " + ex.ExitCode + ")");
                 return ex.ExitCode;
+            } catch (Exception ex) {
+                if (!co.IsSilent())
+                    Console.Error.WriteLine(ex.Message + " (код 1603)");
+                return 1603;
             }
         }
     }

@@ -206,9 +206,17 @@ namespace Welletec.Tests.Setup
             var (rc, output) = Run(Path.Combine(bin, "Update.exe"));
             Assert.Equal(0, rc);
             Assert.Contains(root, output);
+            (rc, output) = Run(Path.Combine(bin, "Update.exe"), "/x", code);
+            Assert.Equal(1639 & 0xFF, rc);
+            Assert.Contains("более одного режима", output);
             (rc, output) = Run(Path.Combine(bin, "setup_quiet.exe"), "/x", "/m");
             Assert.Equal(1639 & 0xFF, rc); // код выхода процесса Unix — младший байт
             Assert.Equal("", output);
+
+            Msi(@"kit/Modules/Kompas3D.msi", code, "23.0.1.0"); // комплект без папки Support
+            (rc, output) = Run(exe, "kit");
+            Assert.Equal(1603 & 0xFF, rc);
+            Assert.Contains("Не найдена исходная папка Support. (код 1603)", output);
         }
 
         (int, string) Run(string exe, params string[] args)
