@@ -10,11 +10,15 @@ namespace Welletec.GARVANEX.DiagnosticService.Common
     public static class SendReport
     {
         /// <summary>
-        /// Копирует reportDir в reportsPath\agentId\&lt;папка над отчетом&gt;\&lt;папка отчета&gt;
+        /// Копирует reportDir в reportsPath\agentId\&lt;папка над отчетом&gt;\&lt;папка отчета&gt;;
+        /// отчет, который уже лежит там, остается как есть
         /// </summary>
         public static void SendToDisk(string agentId, string reportsPath, DirectoryInfo reportDir)
         {
-            CopyDirectory(reportDir, new DirectoryInfo(Path.Combine(reportsPath, agentId, reportDir.Parent.Name, reportDir.Name)));
+            var target = new DirectoryInfo(Path.Combine(reportsPath, agentId, reportDir.Parent.Name, reportDir.Name));
+            if (string.Equals(target.FullName.TrimEnd(Path.DirectorySeparatorChar), reportDir.FullName.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                return;
+            CopyDirectory(reportDir, target);
         }
 
         /// <summary>

@@ -50,6 +50,15 @@ namespace Welletec.Tests.Common
         }
 
         [Fact]
+        public void SendToFtp_LeavesReportWhole_WhenItIsAlreadyInReportsFolder()
+        {
+            RegistryData.SetLocalMachine("DestinationType", 1, RegistryValueKind.DWord, "DiagnosticSettings");
+            SendReport.SendToFtp("reports", root, report); // root\reports\CommonReports\<время> — сам отчет
+            Assert.Equal("logs", File.ReadAllText(Path.Combine(report.FullName, "Logs.zip")));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(report.FullName, "Inner", "a.txt")));
+        }
+
+        [Fact]
         public void SendToFtp_UploadsReportFiles_ToSupportServer()
         {
             RegistryData.SetLocalMachine("DestinationType", 0, RegistryValueKind.DWord, "DiagnosticSettings");
