@@ -49,7 +49,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
                 // If the registry value comes back null, Convert.ToInt32 yields 0, so the folder
                 // check in SendButton_Click is skipped.
                 ServerType = Convert.ToInt32(RegistryData.GetLocalMachineReadOnly("DestinationType", "DiagnosticSettings"));
-                LocalPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings").ToString();
+                LocalPath = RegistryData.GetLocalMachineReadOnly("ReportsPath", "DiagnosticSettings")?.ToString();
                 EMail = RegistryData.Get("EMail", "", RegistryValueKind.String, "DiagnosticSettings")?.ToString();
                 this.IsUponClick = IsUponClick;
                 ReportPath = new DirectoryInfo(Data.ReportPath);

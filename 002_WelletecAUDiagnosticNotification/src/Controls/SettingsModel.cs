@@ -32,6 +32,8 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
             Owner.Info.AgentId = DiagnosticNotificationControl.Model.AgentId;
             Owner.Info.AssemblyVersion = DiagnosticNotificationControl.Model.AssemblyVersion;
             Owner.Info.PluginVersion = DiagnosticNotificationControl.Model.PluginVersion;
+            // Сервис узнает порт плагина из отправителя: без этого о сбое он не сообщит, пока плагин ничего не отправил
+            SendConfiguration();
         }
 
         /// <summary>
