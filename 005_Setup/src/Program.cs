@@ -27,14 +27,12 @@ namespace Setup
                     Console.WriteLine("Patches: " + sa.patchesDir);
                 }
                 return 0;
-            } catch (FatalErrorException ex) {
-                if (!co.IsSilent())
-                    Console.Error.WriteLine(ex.Message + " (код " + ex.ExitCode + ")");
-                return ex.ExitCode;
             } catch (Exception ex) {
+                // Ошибка без кода Windows Installer (например, нет папки Support) завершается кодом 1603
+                int code = (ex as FatalErrorException)?.ExitCode ?? 1603;
                 if (!co.IsSilent())
-                    Console.Error.WriteLine(ex.Message + " (код 1603)");
-                return 1603;
+                    Console.Error.WriteLine(ex.Message + " (код " + code + ")");
+                return code;
             }
         }
     }
