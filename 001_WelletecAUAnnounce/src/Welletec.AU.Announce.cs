@@ -150,7 +150,8 @@ namespace Welletec.AU.Announce
                 }
                 catch (Exception e)
                 {
-
+                    // Недочитанный или поврежденный файл: привязка получает null, а не недостроенное изображение
+                    return null;
                 }
                 
                 return m_contentBitImage;
