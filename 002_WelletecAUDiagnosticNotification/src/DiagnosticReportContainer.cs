@@ -166,9 +166,8 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                 // ErrorUrl keep whatever values they had before.
                 if (value != 0)
                 {
-                    // If the query throws or returns no rows, the catch ends the lookup silently.
-                    // Fields assigned before the failure keep their new values and the rest keep
-                    // their old ones.
+                    // If the query throws or returns no rows, the catch clears all three texts, so
+                    // no text of an earlier error is shown as this one's.
                     try
                     {
                         // Only the first returned row is read. Column 0 is the message, 1 the
@@ -182,7 +181,9 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                     }
                     catch
                     {
-
+                        ErrorMessage = null;
+                        ErrorUrl = null;
+                        ErrorHeader = null;
                     }
                     
                 }

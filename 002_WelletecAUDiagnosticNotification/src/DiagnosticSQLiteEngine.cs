@@ -27,6 +27,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
             // whatever report table it already has.
             if (!File.Exists(DatabasePath))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(DatabasePath));
                 SQLiteConnection.CreateFile(DatabasePath);
                 ExecuteNonQuery(Resources.Database_CreateReportTable);
             }

@@ -69,6 +69,20 @@ namespace Welletec.Tests.Diagnostic
             Assert.Contains("Errors", tables);
             Assert.Contains("Messages", tables);
             Assert.Equal(1L, again.ExecuteScalar("SELECT count(*) FROM Errors"));
+
+            // Первый запуск у пользователя, у которого еще нет папки Welletec.AU.MetaData
+            string data = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            try
+            {
+                new DiagnosticSQLiteEngine();
+                Assert.True(File.Exists(Path.Combine(data, "Welletec.AU.MetaData", "DiagnosticReport_Database.sqlite")));
+                Directory.Delete(data, true);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            }
         }
 
         [Fact]

@@ -221,9 +221,11 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
         /// </summary>
         private void sln_link_Click(object sender, RoutedEventArgs e)
         {
-            Process myProcess = new Process();
-            myProcess.StartInfo.FileName = (sender as Hyperlink).NavigateUri.AbsoluteUri;
-            myProcess.Start();
+            using (Process myProcess = new Process())
+            {
+                myProcess.StartInfo.FileName = (sender as Hyperlink).NavigateUri.AbsoluteUri;
+                myProcess.Start();
+            }
             
 
 

@@ -288,8 +288,8 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
 
             try
             {
-                // Runs in the background, and its task sets Enabled once the file is written. This
-                // catch only sees failures that occur while starting the task.
+                // Runs in the background, and its task sets Enabled once the file is written. A
+                // failure of the task is caught inside GetDxDiagAsync, which also sets Enabled.
                 GetDxDiagAsync();
             }
             catch (Exception ex)
@@ -307,11 +307,19 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
 
         private async void GetDxDiagAsync()
         {
-            await Task.Run(() =>
+            try
             {
-                DxDiagInfo.WriteDxDiagIntoFile();
+                await Task.Run(() =>
+                {
+                    DxDiagInfo.WriteDxDiagIntoFile();
+                    Enabled = true;
+                });
+            }
+            catch (Exception ex)
+            {
                 Enabled = true;
-            });
+                Logger.Error(ex.Message + " " + ex.StackTrace);
+            }
         }
 
        
@@ -347,33 +355,34 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
                     loggers = [""Akka.Logger.NLog.NLogLogger, Akka.Logger.NLog""]
                     actor.provider = remote
                     remote 
-                    {{
+                    {
                         dot-netty.tcp 
-                        {{
+                        {
                             maximum-frame-size = 4000000b
                             hostname = localhost
                             port = 0         
-                        }}
-                    }}
+                        }
+                    }
                     actor
-                    {{
+                    {
                         debug 
-                        {{
+                        {
                             receive = on # log any received message
                             autoreceive= on # log automatically received messages, e.g. PoisonPill
                             lifecycle = on # log actor lifecycle changes
                             event-stream = on # log subscription changes for Akka.NET event stream
                             unhandled = on # log unhandled messages sent to actors
-                        }}
-                    }}
-                }}"));
+                        }
+                    }
+                }"));
                 // The supervisor gets a fixed name so it can be addressed by path. A second actor
                 // with this name in the same system would be rejected.
                 NotificationSystem.ActorOf(Props.Create(() => new NotificationSupervisor()), "NotificationSupervisor");
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error(ex.Message + " " + ex.StackTrace);
                 return false;
             }
         }
