@@ -16,8 +16,8 @@ namespace Welletec.AU.InstallLogPlugin
     class EventLogHelper : IDisposable
     {
         /// <summary>
-        /// Static, so every helper instance shares one timer, and each PrepareWindow call adds
-        /// another Tick handler to it.
+        /// Static, so every helper instance shares one timer. Each PrepareWindow call adds its
+        /// Tick handler and removes it once its window is done.
         /// </summary>
         static Timer timer = new Timer();
         
@@ -140,7 +140,8 @@ namespace Welletec.AU.InstallLogPlugin
             ReportWindow newReportWindow = new ReportWindow(selectedProduct); // initialization.
 
             //Запускается, когда пользователь не закрывает окно в течении 30мин
-            timer.Tick += (e, f) => { newReportWindow.Close(); }; 
+            EventHandler closeWindow = (e, f) => { newReportWindow.Close(); };
+            timer.Tick += closeWindow;
             
             newReportWindow.PreparingOfReport();
             if (userInteractive)
@@ -157,7 +158,9 @@ namespace Welletec.AU.InstallLogPlugin
                 newReportWindow.ShowDialog();
 
                 if (!timer.Enabled) { newReportWindow.Close(); }
+                timer.Stop();
             }
+            timer.Tick -= closeWindow;
 
             selectedProduct.IsSent = newReportWindow.reportSentSuccess;
             selectedProduct.IsAutoColl = true;

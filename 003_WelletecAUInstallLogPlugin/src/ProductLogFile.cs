@@ -323,8 +323,9 @@ namespace Welletec.AU.InstallLogPlugin
             // update removal, component removal, component install, update install, full removal.
             // With none of these, Status is "Installation".
             string messOne = Regex.Match(s, @"REMOVE(=| = )ALL").ToString();
-            // REMOVE= followed by anything but ALL, i.e. a removal of chosen features.
-            string messTwo = Regex.Match(s, @"REMOVE=((?!ALL)).*( |$)").ToString();
+            // REMOVE= followed by anything but ALL, i.e. a removal of chosen features. The word
+            // boundary keeps MSIPATCHREMOVE= of a patch removal out.
+            string messTwo = Regex.Match(s, @"\bREMOVE=((?!ALL)).*( |$)").ToString();
 
             string messThree = Regex.Match(s, @"Attempting to recache package via ProductCode").ToString();
             string messFour = Regex.Match(s, @"Absent;\s*Request: Local;\s*Action: Local").ToString();
@@ -341,7 +342,7 @@ namespace Welletec.AU.InstallLogPlugin
             if (!string.IsNullOrWhiteSpace(messSeven) && messTen == "MSIPATCHREMOVE=" && (messSeven == "SequencePatches"))
             {
                 string messV;
-                messV = Regex.Match(s, @"(?<=PatchRegister)(.+?)$").ToString();
+                messV = Regex.Match(s, @"(?<=PatchRegister)(.+?)$", RegexOptions.Multiline).ToString();
                 if (messV.Contains("NewState=1,OldState=2"))
                     messV = Regex.Match(messV, @"(?<=v)(.+?) ").ToString();
 
@@ -356,11 +357,11 @@ namespace Welletec.AU.InstallLogPlugin
             if (!string.IsNullOrWhiteSpace(messSeven) && (messSeven == "SequencePatches") && (messEight == "SOFTWARE RESTRICTION POLICY"))
             {
                 string messR;
-                messR = Regex.Match(s, @"(?<=Найден продукт:)(.*)$").ToString();
+                messR = Regex.Match(s, @"(?<=Найден продукт:)(.*)$", RegexOptions.Multiline).ToString();
                 messR = Regex.Match(messR, @"((?<=V)(.*)$)").ToString().Replace("\n", "");
                 if (String.IsNullOrEmpty(messR))
            {
-               messR = Regex.Match(s, @"(?<=PatchRegister)(.*)$").ToString();
+               messR = Regex.Match(s, @"(?<=PatchRegister)(.*)$", RegexOptions.Multiline).ToString();
                if (messR.Contains("NewState=5,OldState=2"))
                    messR = Regex.Match(messR, @"(?<=v)(.+?) ").ToString(); //versia
                else
@@ -369,7 +370,7 @@ namespace Welletec.AU.InstallLogPlugin
 
                }
            }
-                this.Status = "Installing the update";//Установка обновления
+                this.Status = "Installing the update " + messR;//Установка обновления
 
                 //Новый сценарий, патч без изменения состояния через инсталлятор майкрософт    
             }
@@ -396,11 +397,11 @@ namespace Welletec.AU.InstallLogPlugin
         {
             // Новый сценарий, ловим версию патча
             string mess = Regex.Match(s, @"(?<=VersionString=)(.+?),|(?<=ProductVersion =).*|(?<=Версия:)(.+?) ").ToString();
-            string messThree = Regex.Match(s, @"(?<=Найден продукт:)(.+?)$").ToString();
+            string messThree = Regex.Match(s, @"(?<=Найден продукт:)(.+?)$", RegexOptions.Multiline).ToString();
             messThree = Regex.Match(messThree, @"(?<=V)(.+?)$").ToString().Trim();
             if (!string.IsNullOrEmpty(messThree))
             {
-                if (Status.Contains("Установка обновления") || Status.Contains("Удаление обновления"))
+                if (Status.Contains("Installing the update") || Status.Contains("Removing an update"))
                 {
                     this.Version = mess.Trim() ?? "";
                 }

@@ -67,9 +67,9 @@ namespace Welletec.AU.InstallLogPlugin
                 await Task.Run(() =>
                 {
                     // SearchUpgrade has already run in ProductDefinition, so SearchName can fall
-                    // back on UpgradeCode.
+                    // back on UpgradeCode. SearchVersion reads Status, so SearchStatus runs first.
+                    foundProduct.SearchStatus(allText);
                     Parallel.Invoke(
-                        () => { foundProduct.SearchStatus(allText); },
                         () => { foundProduct.SearchErrorMessages(allText); },
                         () => { foundProduct.SearchFinalState(allText); },
                         () => { foundProduct.SearchName(allText, KitProduct); },

@@ -105,8 +105,9 @@ namespace Welletec.Tests.InstallLog
         [InlineData("Command Line: REMOVE=ALL \n", "Removal")]
         [InlineData("Command Line: REMOVE=Help \n", "Removing components")]
         [InlineData("Feature: Help; Installed: Absent;   Request: Local;   Action: Local\nProduct is installed\n", "Installing components")]
-        [InlineData("SequencePatches\nSOFTWARE RESTRICTION POLICY\n", "Installing the update")]
+        [InlineData("SequencePatches\nSOFTWARE RESTRICTION POLICY\nPatchRegister: NewState=5,OldState=2 v21.0.8 \nMSI (s): Product: X -- Update completed.\n", "Installing the update 21.0.8 ")]
         [InlineData("SequencePatches\nMSIPATCHREMOVE={A}\nPatchRegister: NewState=1,OldState=2 v21.0.7 ", "Removing an update 21.0.7 ")]
+        [InlineData("Command Line: MSIPATCHREMOVE={A} REBOOT=ReallySuppress \nSequencePatches\nPatchRegister: NewState=1,OldState=2 v21.0.7 \nMSI (s): Product: X -- Removal completed.\n", "Removing an update 21.0.7 ")]
         [InlineData("SOURCEMGMT: Attempting to recache package via ProductCode\n", "Recovery")]
         [InlineData("Command Line: REMOVE=ALL \nSequencePatches\nSOFTWARE RESTRICTION POLICY\n", "Removal")]
         [InlineData("Command Line: ACTION=INSTALL \n", "Installation")]
@@ -115,6 +116,20 @@ namespace Welletec.Tests.InstallLog
             var p = new ProductLogFile();
             p.SearchStatus(text);
             Assert.Equal(status, p.Status);
+        }
+
+        /// <summary>
+        /// Версия из строки «Найден продукт», а для обновления — версия патча; SearchStatus идет первым, как в SearchProductProperty
+        /// </summary>
+        [Theory]
+        [InlineData("MSI (s): Найден продукт: КОМПАС-3D Home V21.0.6\nProperty(S): ProductVersion = 21.0.5.1234\n", "21.0.6")]
+        [InlineData("SequencePatches\nSOFTWARE RESTRICTION POLICY\nMSI (s): Найден продукт: КОМПАС-3D Home V21.0.5\nPatch: VersionString=21.0.7,\n", "21.0.7")]
+        public void SearchVersion_ProductLine_OrPatchVersionForUpdates(string text, string version)
+        {
+            var p = new ProductLogFile();
+            p.SearchStatus(text);
+            p.SearchVersion(text);
+            Assert.Equal(version, p.Version);
         }
 
         [Fact]
