@@ -109,11 +109,14 @@ namespace Welletec.GARVANEX.DiagnosticService
                 }
                 try
                 {
-                    RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
-                    if (a.Autostart)
-                        key.SetValue("Welletec.GARVANEX.AgentNotification", a.AutostartModule);
-                    else
-                        key.DeleteValue("Welletec.GARVANEX.AgentNotification");
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+                    using (RegistryKey key = baseKey.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true))
+                    {
+                        if (a.Autostart)
+                            key.SetValue("Welletec.GARVANEX.AgentNotification", a.AutostartModule);
+                        else
+                            key.DeleteValue("Welletec.GARVANEX.AgentNotification");
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -171,10 +174,17 @@ namespace Welletec.GARVANEX.DiagnosticService
 
                         int step = 0;
                         ProcessesComplited = 0;
+                        IsProcessKOMPAS = false;
                         
                         cm.ProcessesInfo.ForEach(p =>
                         {
                             CreateReportInstace(new CreateReport(Convert.ToInt32(p[0]), p[1].ToString(), p[2].ToString()));
+                            // Сборщик не создан (Configurator с неузнанной командной строкой): его не ждем
+                            if (Context.Child("Creator" + p[0]).IsNobody())
+                            {
+                                ProcessesCount--;
+                                return;
+                            }
                             Thread.Sleep(1000);
                             DiagnosticServiceSystem.actorSystem.ActorSelection(string.Format("/user/DiagnosticSupervisor/DiagnosticEventWatcher/Creator{0}", p[0])).Tell(new Go
                             {
@@ -184,6 +194,8 @@ namespace Welletec.GARVANEX.DiagnosticService
                             });
                             step++;
                         });
+                        if (ProcessesCount == 0)
+                            SendReport("", "Запрос", "Запрос", "Нет запущенных приложений SELTERIA", true);
                     }
                     else
                     {
@@ -483,6 +495,12 @@ namespace Welletec.GARVANEX.DiagnosticService
             }
         }
 
+        protected override void PostStop()
+        {
+            log.EntryWritten -= Log_EntryWritten;
+            log.Dispose();
+        }
+
         protected override SupervisorStrategy SupervisorStrategy()
         {
             return new OneForOneStrategy(maxNrOfRetries: -1,
@@ -504,7 +522,15 @@ namespace Welletec.GARVANEX.DiagnosticService
                     List<int> IDs = GetProcessId(ProcessName);
                     foreach (int id in IDs)
                     {
-                        string DisplayName = GetProcessDisplayName(id);
+                        string DisplayName = "";
+                        try
+                        {
+                            DisplayName = GetProcessDisplayName(id);
+                        }
+                        catch (Exception ex)
+                        {
+                            DiagnosticServiceSystem.Logger.Warn($"Нет сведений о версии процесса {ProcessName} ({id}): {ex.Message}");
+                        }
                         DiagnosticServiceSystem.actorSystem.ActorSelection("/user/DiagnosticSupervisor/DiagnosticEventWatcher").Tell(new CreateReport(id, ProcessName, DisplayName));
                     }
                     if (e.Entry.Source.Equals("Application Error"))

@@ -92,14 +92,14 @@ namespace Welletec.Tests.Service
         /// <summary>
         /// Наблюдаемая программа: копия небольшой программы под именем из списка WelletecProcesses
         /// </summary>
-        private static void WithWatchedProgram(Action<Process> test)
+        private static void WithWatchedProgram(Action<Process> test, string name = "kViewer")
         {
-            string exe = Path.Combine(TempDir(), "kViewer");
+            string exe = Path.Combine(TempDir(), name);
             File.Copy("/bin/sleep", exe);
             using (Process p = Process.Start(exe, "120"))
                 try
                 {
-                    Eventually(() => Process.GetProcessesByName("kViewer").Any(x => x.Id == p.Id));
+                    Eventually(() => Process.GetProcessesByName(name).Any(x => x.Id == p.Id));
                     test(p);
                 }
                 finally
@@ -134,6 +134,24 @@ namespace Welletec.Tests.Service
                 using (ZipArchive sdInfo = ZipFile.OpenRead(Path.Combine(report.ReportPath, "SDInfo.zip")))
                     Assert.Contains(sdInfo.Entries, e => e.Name == "SystemInfo.txt");
             });
+        }
+
+        [Fact]
+        public void CollectMinidumps_ConfiguratorOfUnknownKind_IsNotWaitedFor()
+        {
+            service.Send(new DiagnosticServerConfiguration { ServerType = 1, ReportPath = TempDir() });
+            WithWatchedProgram(c =>
+            {
+                // сборщик для Configurator, чья командная строка не узнана, не создается
+                service.Send(new CollectMinidumps());
+                Assert.False(service.Next<SendReportData>().IsReportCollected);
+
+                WithWatchedProgram(p =>
+                {
+                    service.Send(new CollectMinidumps());
+                    Assert.True(service.Next<SendReportData>().IsReportCollected);
+                });
+            }, "Configurator");
         }
 
         [Fact]
