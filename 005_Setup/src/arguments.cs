@@ -73,10 +73,11 @@ namespace Setup
             verbose = HasFlag(args, "/v", "/verbose");
             dryMode = HasFlag(args, "/dry", "/readonly") || base.IsDryRun();
             updMode = HasFlag(args, "/upd", "/update") || base.IsUpdate();
-            // The first argument that starts with none of "{", "/" or "-" is taken as the target
-            // folder; product codes and switches are skipped, and a later plain argument is
-            // ignored.
-            targetDir = args.FirstOrDefault(a => !a.StartsWith("{") && !a.StartsWith("/") && !a.StartsWith("-"));
+            // The first argument that starts with none of "{", "/" or "-" and is not the
+            // ARPSYSTEMCOMPONENT=0 switch is taken as the target folder; product codes and
+            // switches are skipped, and a later plain argument is ignored.
+            targetDir = args.FirstOrDefault(a => !a.StartsWith("{") && !a.StartsWith("/") && !a.StartsWith("-") &&
+                !a.Equals("ARPSYSTEMCOMPONENT=0", StringComparison.OrdinalIgnoreCase));
         }
 
         protected bool HasFlag(string[] args, string alias, string fname)
@@ -422,7 +423,7 @@ namespace Setup
 
         public EuiInitException(EmbeddedUI.EuiHandler eui)
         {
-            InitializeErrorMessaged = !eui.InitializeErrorMessaged;
+            InitializeErrorMessaged = eui.InitializeErrorMessaged;
         }
     }
 

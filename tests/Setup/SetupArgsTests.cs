@@ -118,6 +118,18 @@ namespace Welletec.Tests.Setup
             Assert.Equal(Path.Combine(root, "kit", "Modules"), sa.modulesDir);
             Assert.Equal(Path.Combine(root, "kit", "Support"), sa.supportDir);
             Assert.Equal(Path.Combine(root, "kit", "Updates"), sa.patchesDir);
+            Assert.True(sa.hideModules);
+
+            // ключ-свойство без кода продукта — не папка: комплект берется из текущей папки
+            Environment.CurrentDirectory = Path.Combine(root, "kit");
+            Assert.False(Setup("ARPSYSTEMCOMPONENT=0").hideModules);
+        }
+
+        [Fact]
+        public void EuiInitException_KeepsWhetherTheErrorWasShown()
+        {
+            Assert.True(new EuiInitException(new EmbeddedUI.EuiHandler { InitializeErrorMessaged = true }).InitializeErrorMessaged);
+            Assert.False(new EuiInitException(new EmbeddedUI.EuiHandler()).InitializeErrorMessaged);
         }
 
         [Fact]
