@@ -322,60 +322,60 @@ namespace Welletec.AU.InstallLogPlugin
             // Later matches overwrite Status, giving this precedence from low to high: recovery,
             // update removal, component removal, component install, update install, full removal.
             // With none of these, Status is "Installation".
-            string messOne = Regex.Match(s, @"REMOVE(=| = )ALL").ToString();
+            string removeAll = Regex.Match(s, @"REMOVE(=| = )ALL").ToString();
             // REMOVE= followed by anything but ALL, i.e. a removal of chosen features. The word
             // boundary keeps MSIPATCHREMOVE= of a patch removal out.
-            string messTwo = Regex.Match(s, @"\bREMOVE=((?!ALL)).*( |$)").ToString();
+            string removeFeatures = Regex.Match(s, @"\bREMOVE=((?!ALL)).*( |$)").ToString();
 
-            string messThree = Regex.Match(s, @"Attempting to recache package via ProductCode").ToString();
-            string messFour = Regex.Match(s, @"Absent;\s*Request: Local;\s*Action: Local").ToString();
-            string messFive = Regex.Match(s, @"is installed").ToString();
+            string recache = Regex.Match(s, @"Attempting to recache package via ProductCode").ToString();
+            string absentToLocal = Regex.Match(s, @"Absent;\s*Request: Local;\s*Action: Local").ToString();
+            string installedMark = Regex.Match(s, @"is installed").ToString();
 
-            string messSeven = Regex.Match(s, @"SequencePatches").ToString();
-            string messEight = Regex.Match(s, @"SOFTWARE RESTRICTION POLICY").ToString();
-            string messTen = Regex.Match(s, @"MSIPATCHREMOVE=").ToString();
+            string sequencePatches = Regex.Match(s, @"SequencePatches").ToString();
+            string restrictionPolicy = Regex.Match(s, @"SOFTWARE RESTRICTION POLICY").ToString();
+            string patchRemove = Regex.Match(s, @"MSIPATCHREMOVE=").ToString();
 
 
             this.Status = "";
-            if (!string.IsNullOrWhiteSpace(messThree) && messThree == "Attempting to recache package via ProductCode")
+            if (!string.IsNullOrWhiteSpace(recache) && recache == "Attempting to recache package via ProductCode")
                 Status = "Recovery";
-            if (!string.IsNullOrWhiteSpace(messSeven) && messTen == "MSIPATCHREMOVE=" && (messSeven == "SequencePatches"))
+            if (!string.IsNullOrWhiteSpace(sequencePatches) && patchRemove == "MSIPATCHREMOVE=" && (sequencePatches == "SequencePatches"))
             {
-                string messV;
-                messV = Regex.Match(s, @"(?<=PatchRegister)(.+?)$", RegexOptions.Multiline).ToString();
-                if (messV.Contains("NewState=1,OldState=2"))
-                    messV = Regex.Match(messV, @"(?<=v)(.+?) ").ToString();
+                string removedVersion;
+                removedVersion = Regex.Match(s, @"(?<=PatchRegister)(.+?)$", RegexOptions.Multiline).ToString();
+                if (removedVersion.Contains("NewState=1,OldState=2"))
+                    removedVersion = Regex.Match(removedVersion, @"(?<=v)(.+?) ").ToString();
 
                 // The converters and BasicInfo detect this status by its prefix, so the prefix
                 // text must stay as it is.
-                Status = "Removing an update " + messV;
+                Status = "Removing an update " + removedVersion;
             }
-            if (!string.IsNullOrWhiteSpace(messTwo))
+            if (!string.IsNullOrWhiteSpace(removeFeatures))
                 this.Status = "Removing components";//Удаление компонентов
-            if (!string.IsNullOrWhiteSpace(messFour) && !string.IsNullOrWhiteSpace(messFive))
+            if (!string.IsNullOrWhiteSpace(absentToLocal) && !string.IsNullOrWhiteSpace(installedMark))
                 this.Status = "Installing components";//Установка компонентов
-            if (!string.IsNullOrWhiteSpace(messSeven) && (messSeven == "SequencePatches") && (messEight == "SOFTWARE RESTRICTION POLICY"))
+            if (!string.IsNullOrWhiteSpace(sequencePatches) && (sequencePatches == "SequencePatches") && (restrictionPolicy == "SOFTWARE RESTRICTION POLICY"))
             {
-                string messR;
-                messR = Regex.Match(s, @"(?<=Найден продукт:)(.*)$", RegexOptions.Multiline).ToString();
-                messR = Regex.Match(messR, @"((?<=V)(.*)$)").ToString().Replace("\n", "");
-                if (String.IsNullOrEmpty(messR))
+                string updateVersion;
+                updateVersion = Regex.Match(s, @"(?<=Найден продукт:)(.*)$", RegexOptions.Multiline).ToString();
+                updateVersion = Regex.Match(updateVersion, @"((?<=V)(.*)$)").ToString().Replace("\n", "");
+                if (String.IsNullOrEmpty(updateVersion))
            {
-               messR = Regex.Match(s, @"(?<=PatchRegister)(.*)$", RegexOptions.Multiline).ToString();
-               if (messR.Contains("NewState=5,OldState=2"))
-                   messR = Regex.Match(messR, @"(?<=v)(.+?) ").ToString(); //versia
+               updateVersion = Regex.Match(s, @"(?<=PatchRegister)(.*)$", RegexOptions.Multiline).ToString();
+               if (updateVersion.Contains("NewState=5,OldState=2"))
+                   updateVersion = Regex.Match(updateVersion, @"(?<=v)(.+?) ").ToString(); //versia
                else
                {
-                   messR = Regex.Match(s, @"(?<=Product version: )(.*),").ToString().Replace(",","");
+                   updateVersion = Regex.Match(s, @"(?<=Product version: )(.*),").ToString().Replace(",","");
 
                }
            }
-                this.Status = "Installing the update " + messR;//Установка обновления
+                this.Status = "Installing the update " + updateVersion;//Установка обновления
 
                 //Новый сценарий, патч без изменения состояния через инсталлятор майкрософт    
             }
-            if (!string.IsNullOrWhiteSpace(messOne))
-                if (((messOne == "REMOVE=ALL") || (messOne == "REMOVE = ALL")))
+            if (!string.IsNullOrWhiteSpace(removeAll))
+                if (((removeAll == "REMOVE=ALL") || (removeAll == "REMOVE = ALL")))
                     this.Status = "Removal";//Удаление приложения полностью
             if (string.IsNullOrEmpty(this.Status))
                 this.Status = "Installation";
@@ -397,9 +397,9 @@ namespace Welletec.AU.InstallLogPlugin
         {
             // Новый сценарий, ловим версию патча
             string mess = Regex.Match(s, @"(?<=VersionString=)(.+?),|(?<=ProductVersion =).*|(?<=Версия:)(.+?) ").ToString();
-            string messThree = Regex.Match(s, @"(?<=Найден продукт:)(.+?)$", RegexOptions.Multiline).ToString();
-            messThree = Regex.Match(messThree, @"(?<=V)(.+?)$").ToString().Trim();
-            if (!string.IsNullOrEmpty(messThree))
+            string foundVersion = Regex.Match(s, @"(?<=Найден продукт:)(.+?)$", RegexOptions.Multiline).ToString();
+            foundVersion = Regex.Match(foundVersion, @"(?<=V)(.+?)$").ToString().Trim();
+            if (!string.IsNullOrEmpty(foundVersion))
             {
                 if (Status.Contains("Installing the update") || Status.Contains("Removing an update"))
                 {
@@ -407,7 +407,7 @@ namespace Welletec.AU.InstallLogPlugin
                 }
                 else
                 {
-                    this.Version = messThree.Trim() ?? "";
+                    this.Version = foundVersion.Trim() ?? "";
                 }
             }
             else
