@@ -132,9 +132,9 @@ namespace Welletec.GARVANEX.DiagnosticService
                 }
                 if (s != null)
                 {
-                    RegistryData.SetLocalMachine("DestinationType", s?.ServerType, RegistryValueKind.DWord, "DiagnosticSettings");
+                    RegistryData.SetLocalMachine("DestinationType", s.ServerType, RegistryValueKind.DWord, "DiagnosticSettings");
                     if (!string.IsNullOrEmpty(s.ReportPath))
-                        RegistryData.SetLocalMachine("ReportsPath", s?.ReportPath, RegistryValueKind.String, "DiagnosticSettings");
+                        RegistryData.SetLocalMachine("ReportsPath", s.ReportPath, RegistryValueKind.String, "DiagnosticSettings");
                 }
             });
 
@@ -407,31 +407,31 @@ namespace Welletec.GARVANEX.DiagnosticService
         }
         public static void SendReport(string CurrentReportDir, string ReportDisplayName, string ReportProcessName, string InterfaceMessage, bool IsUponRequest, string ErrorInformation = null)
         {
-            string sIconType = "";
+            string sHeader = "";
             string sMessage = "";
             string sReportPath = "";
-            string sInterfaceMassage = InterfaceMessage;
+            string sInterfaceMessage = InterfaceMessage;
             int iIconType = 0;
-            bool sReportSaved = true;
-            int Result = 0;
+            bool bReportSaved = true;
+            int iDestinationType = 0;
             try
             {
-                int.TryParse(RegistryData.GetLocalMachineReadOnly("DestinationType", "DiagnosticSettings")?.ToString(), out Result);
+                int.TryParse(RegistryData.GetLocalMachineReadOnly("DestinationType", "DiagnosticSettings")?.ToString(), out iDestinationType);
 
                 if (string.IsNullOrEmpty(CurrentReportDir))
                 {
-                    sIconType = "Сбор информации по запросу";
+                    sHeader = "Сбор информации по запросу";
                     sMessage = InterfaceMessage;
                     sReportPath = CurrentReportDir;
                     iIconType = 2;
-                    sReportSaved = false;
+                    bReportSaved = false;
                 }
                 else
                 {
-                    switch (Result)
+                    switch (iDestinationType)
                     {
                         case 0:
-                            sIconType = "Отчет готов для отправки";
+                            sHeader = "Отчет готов для отправки";
                             sMessage = "Локальная копия сохранена в \"" + CurrentReportDir + "\"";
                             sReportPath = CurrentReportDir;
                             iIconType = 1;
@@ -448,9 +448,9 @@ namespace Welletec.GARVANEX.DiagnosticService
                                 sReportsPath = dirName;
                             }
                             Common.SendReport.SendToDisk(DiagnosticServiceSystem.AgentId, sReportsPath, new DirectoryInfo(CurrentReportDir));
-                            sIconType = "Отчет для " + ReportDisplayName + " сохранен";
+                            sHeader = "Отчет для " + ReportDisplayName + " сохранен";
                             sReportPath = Path.Combine(sReportsPath, DiagnosticServiceSystem.AgentId, new DirectoryInfo(CurrentReportDir).Parent.Name, new DirectoryInfo(CurrentReportDir).Name);
-                            sIconType = "Данные записаны в папку";
+                            sHeader = "Данные записаны в папку";
                             sMessage = sReportsPath;
                             iIconType = 1;
                             Directory.Delete(CurrentReportDir, true);
@@ -461,12 +461,12 @@ namespace Welletec.GARVANEX.DiagnosticService
             catch (Exception ex)
             {
                 DiagnosticServiceSystem.Logger.Error("Ошибка копирования архива диагностики: " + ex.Message + "\n\r" + ex.StackTrace);
-                sIconType = "Ошибка сохранения отчета";
+                sHeader = "Ошибка сохранения отчета";
                 sMessage = (ex.Message ?? "");
                 iIconType = 3;
-                sReportSaved = false;
+                bReportSaved = false;
                 sReportPath = "";
-                sInterfaceMassage = sIconType;
+                sInterfaceMessage = sHeader;
             }
             finally
             {
@@ -476,7 +476,7 @@ namespace Welletec.GARVANEX.DiagnosticService
                 });
                 DiagnosticServiceSystem.actorSystem.ActorSelection(string.Format("akka.tcp://NotificationSystem@localhost:{0}/user/NotificationSupervisor/NotificationDispatcher", DiagnosticServiceSystem.CurrentClientPort)).Tell(new ShowBalloonMessage
                 {
-                    Header = sIconType,
+                    Header = sHeader,
                     Message = sMessage,
                     Icon = iIconType,
                     IsServiceDone = true
@@ -484,11 +484,11 @@ namespace Welletec.GARVANEX.DiagnosticService
                 DiagnosticServiceSystem.actorSystem.ActorSelection(string.Format("akka.tcp://NotificationSystem@localhost:{0}/user/NotificationSupervisor/SendReportDispatcher", DiagnosticServiceSystem.CurrentClientPort)).Tell(new SendReportData
                 {
                     ReportPath = sReportPath,
-                    InterfaceMessage = sInterfaceMassage,
+                    InterfaceMessage = sInterfaceMessage,
                     CollectionTime = DateTime.Now,
                     CollectionType = IsUponRequest,
-                    IsReportCollected = sReportSaved,
-                    ServerType = Result == 0,
+                    IsReportCollected = bReportSaved,
+                    ServerType = iDestinationType == 0,
                     ProcessName = ReportProcessName,
                     ErrorInformation = ErrorInformation
                 });
