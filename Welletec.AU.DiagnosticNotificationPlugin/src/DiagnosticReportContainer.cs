@@ -18,7 +18,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         /// </summary>
         private DiagnosticCollectionType collectiontype;
         private DiagnosticServerType servertype;
-        private string reportparh;
+        private string reportpath;
         private bool issent;
         private bool iscollected;
         private DateTime reportdatetime;
@@ -78,10 +78,10 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         /// </summary>
         public string ReportPath
         {
-            get => this.reportparh;
+            get => this.reportpath;
             set
             {
-                this.reportparh = value;
+                this.reportpath = value;
                 NotifyPropertyChanged("ReportPath");
             }
         }

@@ -24,9 +24,9 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
         {
             // Every child failure is logged and only the failed child restarts. Its constructor
             // runs again, while static state is kept.
-            return new OneForOneStrategy(strategy =>
+            return new OneForOneStrategy(ex =>
             {
-                DiagnosticNotificationControl.Model.Logger.Info("AgentNotificator перезапущен, причина: " + strategy.Message + " " + strategy.StackTrace);
+                DiagnosticNotificationControl.Model.Logger.Info("AgentNotificator перезапущен, причина: " + ex.Message + " " + ex.StackTrace);
                 return Directive.Restart;
             });
         }

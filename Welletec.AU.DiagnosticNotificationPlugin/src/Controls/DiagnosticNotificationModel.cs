@@ -503,8 +503,8 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
                     }
                     Reports.Add(new DiagnosticReportContainer()
                     {
-                        IsCollected = int.Parse(row["Result"].ToString()) == 1 ? true : false,
-                        IsSent = int.Parse(row["SentFlag"].ToString()) == 1 ? true : false,
+                        IsCollected = int.Parse(row["Result"].ToString()) == 1,
+                        IsSent = int.Parse(row["SentFlag"].ToString()) == 1,
                         ProcessName = row["ProcessName"].ToString(),
                         ReportDateTime = RDateTime,
                         SendingDateTime = SDateTime,

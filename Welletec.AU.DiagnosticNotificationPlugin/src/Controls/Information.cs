@@ -13,10 +13,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
         private string agentid;
         private string assemblyversion;
         private string pluginversion;
-        /// <summary>
-        /// Backs WelletecPublicInfo despite its different name.
-        /// </summary>
-        private string asconpublicInfo;
+        private string welletecpublicinfo;
 
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>
@@ -70,11 +67,11 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
         {
             get
             {
-                return asconpublicInfo;
+                return welletecpublicinfo;
             }
             set
             {
-                asconpublicInfo = value;
+                welletecpublicinfo = value;
                 NotifyPropertyChanged("WelletecPublicInfo");
             }
         }

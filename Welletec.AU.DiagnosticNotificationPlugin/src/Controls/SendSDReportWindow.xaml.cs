@@ -391,7 +391,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin.Controls
             {
                 // MailAddress throws on empty or malformed text, and any exception counts as
                 // invalid. An empty box therefore gives EMailValid false.
-                var addr = new System.Net.Mail.MailAddress(((TextBox)sender).Text);
+                new System.Net.Mail.MailAddress(((TextBox)sender).Text);
                 EMailValid = true;
             }
             catch
