@@ -30,7 +30,7 @@ namespace Welletec.AU.Announce
                 handler(this, new System.ComponentModel.PropertyChangedEventArgs(prop));
         }
 
-        private ContentModel Content;
+        private ContentModel AnnounceContent;
         private Content RelevantContent = new Content();
         public string UpdateCommandDescription { get; set; }
         public string ExpressPanelCommandDescription { get; set; }
@@ -85,7 +85,7 @@ namespace Welletec.AU.Announce
                 if (numEvent != 0)
                 {
                     numEvent--;
-                    ShowMessage(Content.Title, Content.Body, TimeSpan.FromSeconds(30), ToastNotificationType.Information);
+                    ShowMessage(AnnounceContent.Title, AnnounceContent.Body, TimeSpan.FromSeconds(30), ToastNotificationType.Information);
                     // Persists the decremented count, and Stop limits this timer to one toast per
                     // launch, three minutes after start.
                     TrySerialize(numEvent); // событие: вывод окна на показ
@@ -163,7 +163,7 @@ namespace Welletec.AU.Announce
         }
 
         /// <summary>
-        /// Если нет json (первый запуск), то создаем json и заполняет Content данными с него.
+        /// Если нет json (первый запуск), то создаем json и заполняет AnnounceContent данными с него.
         /// </summary>
         public async void Initialize()
         {
@@ -178,7 +178,7 @@ namespace Welletec.AU.Announce
 
             await GetContent();
             OnPropertyChanged(nameof(ContentBitImage));
-            UpdateRelevantContent(Content);
+            UpdateRelevantContent(AnnounceContent);
         }
 
         /// <summary>
@@ -194,7 +194,7 @@ namespace Welletec.AU.Announce
             if (Updated == true)
             {
                 OnPropertyChanged(nameof(ContentBitImage));
-                UpdateRelevantContent(Content);
+                UpdateRelevantContent(AnnounceContent);
                 TrySerialize(5); // событие: обновление карточки
             }
             // Restores the cursor whether or not new content arrived.
@@ -324,17 +324,17 @@ namespace Welletec.AU.Announce
         /// </summary>
         private async Task<bool> GetContent()
         {
-            Content = await new ContentModel().GetNewContent(m_metadatapath);
-            UpdateRelevantContent(Content);
+            AnnounceContent = await new ContentModel().GetNewContent(m_metadatapath);
+            UpdateRelevantContent(AnnounceContent);
 
             // Если нет ошибок подключения, то возвращаем сообщение
-            if (Content.IsHTTPError == false)
+            if (AnnounceContent.IsHTTPError == false)
             {
                 // Only fresh content with no HTTP error raises a toast and returns true; callers
                 // use true to reset the count.
-                if (Content.IsUpdateContent == true)
+                if (AnnounceContent.IsUpdateContent == true)
                 {
-                    ShowMessage(Content.Title, Content.Body, TimeSpan.FromSeconds(30), ToastNotificationType.Information);
+                    ShowMessage(AnnounceContent.Title, AnnounceContent.Body, TimeSpan.FromSeconds(30), ToastNotificationType.Information);
                     return true;
                 }
                 else return false;
