@@ -237,11 +237,11 @@ namespace Setup
             } else {
                 var workDir = GetWorkDir();
                 workdirNote = workDir;
-                var madFilePaths = FindModules(workDir);
-                if (madFilePaths != null) {
+                var msiFilePaths = FindModules(workDir);
+                if (msiFilePaths != null) {
                     // If there are several base-module candidates, the choice is made
                     // deterministic by sorting the paths case-insensitively and taking the first.
-                    var baseModule = madFilePaths.Where(p => KompasInfo.IsBaseModuleName(p)).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+                    var baseModule = msiFilePaths.Where(p => KompasInfo.IsBaseModuleName(p)).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
                     if (baseModule.IsDefined()) {
                         try {
                             var st = new ProductState(baseModule);
@@ -382,19 +382,19 @@ namespace Setup
         /// </summary>
         static List<string> FindModules(string workDir)
         {
-            List<string> madFilePaths = null;
+            List<string> msiFilePaths = null;
             string path = Path.Combine(workDir, "Modules");
             if (System.IO.Directory.Exists(path)) {
                 var qry = System.IO.Directory.EnumerateFiles(path, "*.msi");
                 if (qry.Any())
-                    madFilePaths = qry.ToList();
+                    msiFilePaths = qry.ToList();
             }
-            if (madFilePaths == null) {
+            if (msiFilePaths == null) {
                 var qry = System.IO.Directory.EnumerateFiles(workDir, "*.msi");
                 if (qry.Any())
-                    madFilePaths = qry.ToList();
+                    msiFilePaths = qry.ToList();
             }
-            return madFilePaths;
+            return msiFilePaths;
         }
     }
     class UpdateArgs : CommonArgs
