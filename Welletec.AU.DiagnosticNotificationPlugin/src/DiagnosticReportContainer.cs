@@ -175,7 +175,7 @@ namespace Welletec.AU.DiagnosticNotificationPlugin
                         DataTable dt = DiagnosticNotificationControl.Model.SQLEngine.ExecuteReader(Properties.Resources.MessageAndErrorTables_SelectMessage, new SQLiteParameter("@errorid", value));
                         // Removes every occurrence of the literal phrase from the message. The
                         // link itself is kept separately in ErrorUrl.
-                        ErrorMessage = (dt.Rows[0].ItemArray[0]).ToString().Replace("по ссылке.", "");
+                        ErrorMessage = dt.Rows[0].ItemArray[0].ToString().Replace("по ссылке.", "");
                         ErrorUrl = dt.Rows[0].ItemArray[2].ToString();
                         ErrorHeader = dt.Rows[0].ItemArray[1].ToString();
                     }

@@ -261,11 +261,11 @@ namespace Welletec.AU.InstallLogPlugin
                 // line, placed on the start date. This branch needs a start line, because
                 // DateTime.Parse("") throws.
                 List<string> logLines = s.Split('\n').ToList();
-                string correctLine = logLines[logLines.Count - 1].ToString().Replace("\n", "").Replace("\r", "");
+                string correctLine = logLines[logLines.Count - 1].Replace("\n", "").Replace("\r", "");
                 int lineCounter = 1;
                 while (correctLine == "")
                 {
-                    correctLine = logLines[(logLines.Count - lineCounter)].ToString().Replace("\n", "").Replace("\r", "");
+                    correctLine = logLines[logLines.Count - lineCounter].Replace("\n", "").Replace("\r", "");
                     lineCounter++;
                 }
                 EndTime = Regex.Match(correctLine, @"\d{2}:\d{2}:\d{2}").ToString();
